@@ -20,7 +20,7 @@ namespace Microsoft.Exchange.WebServices.Data {
     #region Folders
     internal static Folder ReadFolder(FolderId id) {
       lock (Lock) {
-        Folder stored = id.UniqueId != null ? Folders.FirstOrDefault(f => f.Id.UniqueId == id.UniqueId) : Mailbox(id.Mailbox)[id.FolderName.Value];
+        Folder stored = id.FolderName == null ? Folders.FirstOrDefault(f => f.Id.UniqueId == id.UniqueId) : Mailbox(id.Mailbox)[id.FolderName.Value];
         if (stored == null) {
           throw new ServiceResponseException(ServiceError.ErrorFolderNotFound, "The specified folder could not be found in the store.");
         }
