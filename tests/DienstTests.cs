@@ -163,11 +163,16 @@ namespace CALEXCDOTNETSERVICE4.Tests {
       Assert.Contains("IN: hallo", File.ReadAllText(ordner + "CALDOTNETSVC.TXT"));
     }
 
-    // Ein Client, der mitten im Befehl geht, beendet nur seine Verbindung, und kein Thread dreht leer.
+    // Ein Client, der mitten im Befehl geht, beendet nur seine Verbindung, und kein Thread dreht leer;
+    // auch mitten in der Anmeldung als App, deren letzte Antwort an die beendete Verbindung geht.
     [Fact]
     public void ClientGehtMittenImBefehl() {
       using (Verbindung v = new Verbindung()) {
         v.Sende("EXCHLOGINDATASTART:", "EXCHL_LOGIN:anna");
+      }
+      using (Verbindung v = new Verbindung()) {
+        v.Sende("EXCHLOGINASAPPSTART:", "EXCHL_APPID:x");
+        Thread.Sleep(500);
       }
       Thread.Sleep(300);
       TimeSpan vorher = Process.GetCurrentProcess().TotalProcessorTime;

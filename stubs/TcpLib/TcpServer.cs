@@ -39,9 +39,16 @@ namespace TcpLib {
       return this.socket.Receive(buffer, offset, count, SocketFlags.None);
     }
 
+    // What is written to a connection whose peer has gone is dropped, as callers write where nothing catches.
     public void Write(byte[] buffer, int offset, int count) {
-      this.CheckOpen();
-      this.socket.Send(buffer, offset, count, SocketFlags.None);
+      if (this.Ended) {
+        return;
+      }
+      try {
+        this.socket.Send(buffer, offset, count, SocketFlags.None);
+      } catch (SocketException) {
+      } catch (ObjectDisposedException) {
+      }
     }
 
     public void EndConnection() {
