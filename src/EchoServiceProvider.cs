@@ -19,6 +19,7 @@ namespace CALEXCDOTNETSERVICE4 {
     public string aktTenanID;
     public string aktImpersonatedUserId;
     public string aktClientsecret;
+    public DateTimeOffset aktTokenAblauf;
     public int aktLogFileCount;
     public int aktLogFileSizeinMB;
     public string aktLogFileDirectory;
@@ -47,8 +48,10 @@ namespace CALEXCDOTNETSERVICE4 {
       _receivedStr = "";
     }
     public override void OnReceiveData(TcpLib.ConnectionState state) {
-      string befehlsstr = readln(state);
-      Auswerten(state, befehlsstr);
+      do {
+        string befehlsstr = readln(state);
+        Auswerten(state, befehlsstr);
+      } while (_receivedStr.IndexOf("\r\n") >= 0);
     }
     public override void OnDropConnection(TcpLib.ConnectionState state) {
 
@@ -67,7 +70,7 @@ namespace CALEXCDOTNETSERVICE4 {
       }
       if (befehl == "EXCHLOGINASAPPSTART:") {
         try {
-          LoginToExchangeServerAppMode(state);
+          LoginToExchangeServerAppMode(state).Wait();
         } catch (Exception e) {
         }
       }
@@ -277,7 +280,7 @@ namespace CALEXCDOTNETSERVICE4 {
           }
           view.Offset += findResults.Items.Count;
         } while (findResults.MoreAvailable);
-        this.writeln(state, "DONE:");
+        this.writeln(state, errormsg == "" ? "DONE:" : "ERROR:" + errormsg);
       } else {
         this.writeln(state, "ERROR:" + errormsg);
       }
@@ -385,7 +388,7 @@ namespace CALEXCDOTNETSERVICE4 {
             }
             view.Offset += findResults.Items.Count;
           } while (findResults.MoreAvailable);
-          this.writeln(state, "DONE:");
+          this.writeln(state, errormsg == "" ? "DONE:" : "ERROR:" + errormsg);
         } catch (Exception e) {
           errormsg = e.Message;
           this.writeln(state, "ERROR:" + errormsg);
@@ -549,7 +552,7 @@ namespace CALEXCDOTNETSERVICE4 {
       while (!rdy) {
         str = "";
         result = new byte[8192];
-        while (state.AvailableData > 0) {
+        while (state.AvailableData > 0 || _receivedStr.IndexOf("\r\n") < 0) {
           int n = state.Read(result, 0, 8192);
           if (n > 0)
             _receivedStr += Encoding.GetEncoding(1252).GetString(result, 0, n);
@@ -1010,7 +1013,12 @@ namespace CALEXCDOTNETSERVICE4 {
         string hemail = befehle;
 
         this.Logdateischreiben("IN2>: " + befehle);
-        hfolder = Folder.Bind(EService, (FolderId)hemail);
+        try {
+          hfolder = Folder.Bind(EService, (FolderId)hemail);
+        } catch (Exception e) {
+          hfolder = null;
+          errormsg = e.Message;
+        }
         this.Logdateischreiben("IN3>:");
         if (hfolder != null) {
           // try get item
@@ -1121,7 +1129,7 @@ namespace CALEXCDOTNETSERVICE4 {
                 if (!rep) {
                   happ.Location = " ";
                 }
-                if (happ.Location != null && happ.Location != "" && happ.Location.Length > 255) {
+                if (happ.Location != null && happ.Location != "" && happ.Location.Length > 255 && befehle.Length >= 255) {
                   if (happ.Location.Substring(0, 255) != befehle.Substring(0, 255)) {
                     happ.Location = befehle + happ.Location.Substring(255, happ.Location.Length - 255);
                   }
@@ -1176,14 +1184,14 @@ namespace CALEXCDOTNETSERVICE4 {
                   happ.RemoveExtendedProperty(propDef);
                 }
               }
-              if (befehl == "DATA_NVSCALENDERA:" && befehle != "") {
+              if (befehl == "DATA_NVSCALENDERA:") {
                 if (befehle != "") {
                   happ.SetExtendedProperty(propDefA, befehle);
                 } else {
                   happ.RemoveExtendedProperty(propDefA);
                 }
               }
-              if (befehl == "DATA_NVSORIGIN:" && befehle != "") {
+              if (befehl == "DATA_NVSORIGIN:") {
                 if (befehle != "") {
                   happ.SetExtendedProperty(propDefO, befehle);
                 } else {
@@ -1398,7 +1406,7 @@ namespace CALEXCDOTNETSERVICE4 {
 
     }
     
-    public async void LoginToExchangeServerAppMode(TcpLib.ConnectionState state) {
+    public async System.Threading.Tasks.Task LoginToExchangeServerAppMode(TcpLib.ConnectionState state) {
       string empfangsstr, hbefehl, hinfo;
       string happID="", htenanID="", hurl="", hImpersonatedUserId="", hClientsecret="";
       bool hok;
@@ -1451,7 +1459,7 @@ namespace CALEXCDOTNETSERVICE4 {
         if (aktImpersonatedUserId != hImpersonatedUserId) {
           hneuanmelden = true;
         }
-        if (hneuanmelden == true || EService == null) {
+        if (hneuanmelden == true || EService == null || aktTokenAblauf <= DateTimeOffset.UtcNow) {
           aktAppID = happID;
           aktTenanID = htenanID;
           aktClientsecret = hClientsecret;
@@ -1464,6 +1472,7 @@ namespace CALEXCDOTNETSERVICE4 {
             IConfidentialClientApplication app = ConfidentialClientApplicationBuilder.Create(aktAppID).WithAuthority(AzureCloudInstance.AzurePublic, aktTenanID, true).WithClientSecret(aktClientsecret).Build();
             AuthenticationResult hresult = null;
             hresult = await app.AcquireTokenForClient(ewsScopes).ExecuteAsync();
+            aktTokenAblauf = hresult.ExpiresOn;
             EService = new ExchangeService();
             EService.Url = new Uri(hurl);
             EService.Credentials = new OAuthCredentials(hresult.AccessToken);

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace CALEXCDOTNETSERVICE4.Tests {
@@ -23,6 +25,7 @@ namespace CALEXCDOTNETSERVICE4.Tests {
       };
     }
 
+    // Der Anmeldedienst gibt Token für 1 s; dieselbe Anmeldung danach holt ein neues.
     [Fact]
     public void AnmeldungAlsApp() {
       string ordner = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
@@ -30,7 +33,9 @@ namespace CALEXCDOTNETSERVICE4.Tests {
       int proxyPort = Verbindung.FreierPort();
       int dienstPort = Verbindung.FreierPort();
       string zertifikat = Path.Combine(ordner, "signin.pem");
-      Process anmeldedienst = Process.Start(Programm("SignIn.dll", ordner, proxyPort.ToString(), zertifikat));
+      ProcessStartInfo anmeldeinfo = Programm("SignIn.dll", ordner, proxyPort.ToString(), zertifikat, "1");
+      anmeldeinfo.RedirectStandardOutput = true;
+      Process anmeldedienst = Process.Start(anmeldeinfo);
       Process dienst = null;
       try {
         Verbindung.WarteAufPort(proxyPort);
@@ -44,6 +49,9 @@ namespace CALEXCDOTNETSERVICE4.Tests {
           Assert.Equal("OK:", v.Zeile());
           v.Sende("EXC_GIVESTDFOLDER:bob@example.org");
           Assert.EndsWith("\tCalendar", v.Zeile());
+          Thread.Sleep(1500);
+          v.Sende(Anmeldung("geheim"));
+          Assert.Equal("OK:", v.Zeile());
           v.Sende(Anmeldung(""));
           Assert.Equal("Error Connect to Exchange Service as APP", v.Zeile());
           v.Sende("hallo");
@@ -53,6 +61,7 @@ namespace CALEXCDOTNETSERVICE4.Tests {
         dienst?.Kill(true);
         anmeldedienst.Kill(true);
       }
+      Assert.Equal(2, Regex.Matches(anmeldedienst.StandardOutput.ReadToEnd(), "Token issued").Count);
     }
   }
 }

@@ -19,7 +19,8 @@ namespace CALEXCDOTNETSERVICE4.Tests {
     [Fact]
     public void HalloUndExit() {
       using (Verbindung v = new Verbindung()) {
-        v.Sende("hallo");
+        v.Sende("hallo", "hallo");
+        Assert.Equal("hallo zurück", v.Zeile());
         Assert.Equal("hallo zurück", v.Zeile());
         v.Sende("exit");
         Assert.Null(v.Zeile());
@@ -76,6 +77,12 @@ namespace CALEXCDOTNETSERVICE4.Tests {
         Assert.Equal("kal1", Verbindung.Wert(zeilen, "DATA_NVSCALENDER:"));
 
         Assert.StartsWith("ERROR:", v.Lade(kalender, "unbekannt").Single());
+
+        v.Sende("SAVEAPPSTART:");
+        Assert.Equal("OK: ", v.Zeile());
+        v.Sende("FOLDER:unbekannt", "DATA_SUBJECT:x", "SAVEAPPEND:", "hallo");
+        Assert.StartsWith("ERROR:", v.Zeile());
+        Assert.Equal("hallo zurück", v.Zeile());
       }
     }
 

@@ -1,8 +1,9 @@
 // Stand-in for Microsoft's sign-in service (login.microsoftonline.com), which no machine here reaches,
 // so that the real MSAL package gets a client-credentials token on this machine.
-// Start: dotnet run --project stubs/SignIn -- PORT CERTFILE. It writes a self-signed certificate for the host
+// Start: dotnet run --project stubs/SignIn -- PORT CERTFILE [TOKENSECONDS]. It writes a self-signed certificate for the host
 // as PEM to CERTFILE and listens on 127.0.0.1:PORT as an HTTP proxy that tunnels CONNECT to that host into
 // itself. The service is started with HTTPS_PROXY=http://127.0.0.1:PORT and SSL_CERT_FILE=CERTFILE.
+// Tokens are valid for TOKENSECONDS (3599 if not given); each one issued is written as a line to the console.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,8 +19,12 @@ namespace SignIn {
   public class Program {
     private const string Host = "login.microsoftonline.com";
     private static X509Certificate2 certificate;
+    private static int tokenSeconds = 3599;
 
     public static void Main(string[] args) {
+      if (args.Length > 2) {
+        tokenSeconds = int.Parse(args[2]);
+      }
       using (RSA key = RSA.Create(2048)) {
         CertificateRequest request = new CertificateRequest("CN=" + Host, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         SubjectAlternativeNameBuilder names = new SubjectAlternativeNameBuilder();
@@ -80,7 +85,8 @@ namespace SignIn {
           form[parts[0]] = parts.Length > 1 ? Uri.UnescapeDataString(parts[1].Replace('+', ' ')) : "";
         }
         if (form.GetValueOrDefault("grant_type") == "client_credentials" && !String.IsNullOrEmpty(form.GetValueOrDefault("client_id")) && !String.IsNullOrEmpty(form.GetValueOrDefault("client_secret"))) {
-          Answer(stream, 200, "{\"token_type\":\"Bearer\",\"expires_in\":3599,\"access_token\":\"" + Convert.ToHexString(RandomNumberGenerator.GetBytes(32)) + "\"}");
+          Console.WriteLine("Token issued for " + form["client_id"] + ", valid for " + tokenSeconds + " s");
+          Answer(stream, 200, "{\"token_type\":\"Bearer\",\"expires_in\":" + tokenSeconds + ",\"access_token\":\"" + Convert.ToHexString(RandomNumberGenerator.GetBytes(32)) + "\"}");
         } else {
           Answer(stream, 401, "{\"error\":\"invalid_client\",\"error_description\":\"The client id or secret is missing or wrong.\"}");
         }
