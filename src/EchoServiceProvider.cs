@@ -173,9 +173,9 @@ namespace CALEXCDOTNETSERVICE4 {
       }
     }
 
-    private b<string> ausgabe;
+    private Ausgabe<string> ausgabe;
 
-    public b<string> ausgeben
+    public Ausgabe<string> ausgeben
     {
       get { return ausgabe; }
       set { ausgabe = value; }

@@ -30,6 +30,6 @@ namespace CALEXCDOTNETSERVICE4 {
     #endregion
   }
 
-  public class b<T> {
+  public class Ausgabe<T> {
   }
 }
