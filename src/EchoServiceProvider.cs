@@ -190,7 +190,7 @@ namespace CALEXCDOTNETSERVICE4 {
 
       try {
         errormsg = "";
-        folderid = (FolderId)hfolderIDstr;
+        folderid = hfolderIDstr;
         hfolder = Folder.Bind(EService, folderid);
       } catch (Exception e) {
         errormsg = "FOLDERID:" + e.Message;
@@ -295,7 +295,7 @@ namespace CALEXCDOTNETSERVICE4 {
 
       try {
         errormsg = "";
-        folderid = (FolderId)hfolderIDstr;
+        folderid = hfolderIDstr;
         EService.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, hemailadr);
         hfolder = Folder.Bind(EService, folderid);
       } catch (Exception e) {
@@ -409,7 +409,7 @@ namespace CALEXCDOTNETSERVICE4 {
 
       try {
         this.Logdateischreiben("HolealleTerminIDSinFolderV42:" + hfolderIDstr + ":" + hdatumvon + ":" + hdatumbis + ":" + hemailadr);
-        folderid = (FolderId)hfolderIDstr;
+        folderid = hfolderIDstr;
         herrormsg = "";
         // impersonate
         EService.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, hemailadr);
@@ -488,7 +488,7 @@ namespace CALEXCDOTNETSERVICE4 {
 
       try {
         this.Logdateischreiben("HolealleTerminIDSinFolder:" + hfolderIDstr + ":" + hdatumvon + ":" + hdatumbis);
-        folderid = (FolderId)hfolderIDstr;
+        folderid = hfolderIDstr;
         herrormsg = "";
         hfolder = Folder.Bind(EService, folderid);
       } catch (Exception e) {
@@ -1256,22 +1256,22 @@ namespace CALEXCDOTNETSERVICE4 {
               }
               if (befehl == "DATA_RP_TYPE:") {
                 if (befehle == "DAILY") {
-                  if (happ.Recurrence == null || happ.Recurrence.GetType() != typeof(DailyPattern) || ((DailyPattern)(happ.Recurrence as DailyPattern)).Interval != RP_Interval) {
+                  if (happ.Recurrence == null || happ.Recurrence.GetType() != typeof(DailyPattern) || (happ.Recurrence as DailyPattern).Interval != RP_Interval) {
                     happ.Recurrence = new DailyPattern(happ.Start, RP_Interval);
                   }
                 }
                 if (befehle == "WEEKLY") {
-                  if (happ.Recurrence == null || happ.Recurrence.GetType() != typeof(WeeklyPattern) || ((WeeklyPattern)(happ.Recurrence as WeeklyPattern)).Interval != RP_Interval || (happ.Recurrence as WeeklyPattern).DaysOfTheWeek.ToString() != RP_DaysOfTheWeek) {
+                  if (happ.Recurrence == null || happ.Recurrence.GetType() != typeof(WeeklyPattern) || (happ.Recurrence as WeeklyPattern).Interval != RP_Interval || (happ.Recurrence as WeeklyPattern).DaysOfTheWeek.ToString() != RP_DaysOfTheWeek) {
                     happ.Recurrence = new WeeklyPattern(happ.Start, RP_Interval, MakeStringToDayOfweekArray(RP_DaysOfTheWeek));
                   }
                 }
                 if (befehle == "MONTHLY") {
-                  if (happ.Recurrence == null || happ.Recurrence.GetType() != typeof(MonthlyPattern) || ((MonthlyPattern)(happ.Recurrence as MonthlyPattern)).Interval != RP_Interval || (happ.Recurrence as MonthlyPattern).DayOfMonth != RP_DayOfMonth) {
+                  if (happ.Recurrence == null || happ.Recurrence.GetType() != typeof(MonthlyPattern) || (happ.Recurrence as MonthlyPattern).Interval != RP_Interval || (happ.Recurrence as MonthlyPattern).DayOfMonth != RP_DayOfMonth) {
                     happ.Recurrence = new MonthlyPattern(happ.Start, RP_Interval, RP_DayOfMonth);
                   }
                 }
                 if (befehle == "RELMONTHLY") {
-                  if (happ.Recurrence == null || happ.Recurrence.GetType() != typeof(RelativeMonthlyPattern) || ((RelativeMonthlyPattern)(happ.Recurrence as RelativeMonthlyPattern)).Interval != RP_Interval || (happ.Recurrence as RelativeMonthlyPattern).DayOfTheWeek != RP_DayOfWeek || (happ.Recurrence as RelativeMonthlyPattern).DayOfTheWeekIndex != RP_DayOfWeekIndex) {
+                  if (happ.Recurrence == null || happ.Recurrence.GetType() != typeof(RelativeMonthlyPattern) || (happ.Recurrence as RelativeMonthlyPattern).Interval != RP_Interval || (happ.Recurrence as RelativeMonthlyPattern).DayOfTheWeek != RP_DayOfWeek || (happ.Recurrence as RelativeMonthlyPattern).DayOfTheWeekIndex != RP_DayOfWeekIndex) {
                     happ.Recurrence = new RelativeMonthlyPattern(happ.Start, RP_Interval, RP_DayOfWeek, RP_DayOfWeekIndex);
                   }
                 }
