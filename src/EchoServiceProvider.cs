@@ -655,7 +655,7 @@ namespace CALEXCDOTNETSERVICE4 {
     }
 
     public void LadeApp(TcpLib.ConnectionState state, string hICalUid) {
-      string empfangsstr, befehl, hemail;
+      string empfangsstr, befehl;
       string hFolderIdstr = null;
       Folder hfolder;
       Appointment happ;
@@ -666,9 +666,8 @@ namespace CALEXCDOTNETSERVICE4 {
       try {
         empfangsstr = this.readln(state);
         __Global.DecodiereBefehl(empfangsstr, out befehl, out hFolderIdstr);
-        hemail = hFolderIdstr;
 
-        hfolder = Folder.Bind(EService, (FolderId)hemail);
+        hfolder = Folder.Bind(EService, hFolderIdstr);
         if (hfolder != null) {
           try {
             happ = Appointment.Bind(EService, new ItemId(hICalUid));
@@ -744,9 +743,9 @@ namespace CALEXCDOTNETSERVICE4 {
         empfangsstr = this.readln(state);
         __Global.DecodiereBefehl(empfangsstr, out befehl, out hFolderIdstr);
         EService.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, __Global.ItemListe(hFolderIdstr, 1));
-        string hemail = __Global.ItemListe(hFolderIdstr, 2);
+        string hfolderid = __Global.ItemListe(hFolderIdstr, 2);
 
-        hfolder = Folder.Bind(EService, (FolderId)hemail);
+        hfolder = Folder.Bind(EService, hfolderid);
         if (hfolder != null) {
           try {
             happ = Appointment.Bind(EService, new ItemId(hICalUid));
@@ -819,9 +818,8 @@ namespace CALEXCDOTNETSERVICE4 {
       try {
         empfangsstr = this.readln(state);
         __Global.DecodiereBefehl(empfangsstr, out befehl, out hFolderIdstr);
-        string hemail = hFolderIdstr;
 
-        hfolder = Folder.Bind(EService, (FolderId)hemail);
+        hfolder = Folder.Bind(EService, hFolderIdstr);
         if (hfolder != null) {
           try {
             happ = Appointment.Bind(EService, new ItemId(hICalUid));
@@ -881,9 +879,8 @@ namespace CALEXCDOTNETSERVICE4 {
 
         empfangsstr = this.readln(state);
         __Global.DecodiereBefehl(empfangsstr, out befehl, out hFolderIdstr);
-        string hemail = hFolderIdstr;
 
-        hfolder = Folder.Bind(EService, (FolderId)hemail);
+        hfolder = Folder.Bind(EService, hFolderIdstr);
         if (hfolder != null) {
           try {
             happ = null;
@@ -1010,11 +1007,11 @@ namespace CALEXCDOTNETSERVICE4 {
         empfangsstr = this.readln(state);
         this.Logdateischreiben("IN1>: " + empfangsstr);
         __Global.DecodiereBefehl(empfangsstr, out befehl, out befehle);
-        string hemail = befehle;
+        hFolderIdstr = befehle;
 
         this.Logdateischreiben("IN2>: " + befehle);
         try {
-          hfolder = Folder.Bind(EService, (FolderId)hemail);
+          hfolder = Folder.Bind(EService, hFolderIdstr);
         } catch (Exception e) {
           hfolder = null;
           errormsg = e.Message;
@@ -1092,7 +1089,7 @@ namespace CALEXCDOTNETSERVICE4 {
                 if (rep) {
                   happ.Update(ConflictResolutionMode.AlwaysOverwrite, SendInvitationsOrCancellationsMode.SendToNone);
                 } else {
-                  happ.Save((FolderId)hemail, SendInvitationsMode.SendToNone);
+                  happ.Save(hFolderIdstr, SendInvitationsMode.SendToNone);
                 }
                 speichern = false;
                 try {
@@ -1109,7 +1106,7 @@ namespace CALEXCDOTNETSERVICE4 {
               }
               if (befehl == "DATA_BODY:") {
                 if (!rep) {
-                  happ.Save((FolderId)hemail, SendInvitationsMode.SendToNone);
+                  happ.Save(hFolderIdstr, SendInvitationsMode.SendToNone);
                   happ.Load(propSet);
                   rep = true;
                 }
