@@ -184,7 +184,6 @@ namespace CALEXCDOTNETSERVICE4 {
     public void HolealleTermineinFolder(TcpLib.ConnectionState state, string htype, string hfolderIDstr, string hdatumvon, string hdatumbis, string habdatum) {
       Folder hfolder;
       DateTime datumvon, datumbis, abdatum;
-      int itemcount = 1;
       string errormsg;
       FolderId folderid=null;
 
@@ -289,7 +288,6 @@ namespace CALEXCDOTNETSERVICE4 {
     public void HolealleTermineinFolderV42(TcpLib.ConnectionState state, string htype, string hfolderIDstr, string hdatumvon, string hdatumbis, string habdatum, string hemailadr) {
       Folder hfolder;
       DateTime datumvon, datumbis, abdatum;
-      int itemcount = 1;
       string errormsg;
       FolderId folderid=null;
 
@@ -400,10 +398,8 @@ namespace CALEXCDOTNETSERVICE4 {
     }
     
     public void HolealleTerminIDSinFolderV42(TcpLib.ConnectionState state, string hfolderIDstr, string hdatumvon, string hdatumbis, string hemailadr) {
-      bool ImpersonateEbene2 = true;
       Folder hfolder;
       DateTime datumvon, datumbis;
-      int itemcount = 1;
       string errormsg, herrormsg;
       FolderId folderid=null;
 
@@ -413,7 +409,7 @@ namespace CALEXCDOTNETSERVICE4 {
         herrormsg = "";
         // impersonate
         EService.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, hemailadr);
-        if (EService.HttpHeaders.ContainsKey("X-AnchorMailbox") == ImpersonateEbene2) {
+        if (EService.HttpHeaders.ContainsKey("X-AnchorMailbox")) {
           EService.HttpHeaders["X-AnchorMailbox"] = hemailadr;
         } else {
           EService.HttpHeaders.Add("X-AnchorMailbox", hemailadr);
@@ -482,7 +478,6 @@ namespace CALEXCDOTNETSERVICE4 {
     public void HolealleTerminIDSinFolder(TcpLib.ConnectionState state, string hfolderIDstr, string hdatumvon, string hdatumbis) {
       Folder hfolder;
       DateTime datumvon, datumbis;
-      int itemcount = 1;
       string errormsg, herrormsg;
       FolderId folderid=null;
 
@@ -542,8 +537,6 @@ namespace CALEXCDOTNETSERVICE4 {
     
     public string readln(TcpLib.ConnectionState state) {
       int pos;
-      string rest;
-      int anzahl;
 
       bool rdy = false;
       byte[] result;
@@ -553,7 +546,7 @@ namespace CALEXCDOTNETSERVICE4 {
         str = "";
         result = new byte[8192];
         while (state.AvailableData > 0 || _receivedStr.IndexOf("\r\n") < 0) {
-          int n = state.Read(result, 0, 8192);
+          int n = state.Read(result, 0, result.Length);
           if (n > 0)
             _receivedStr += Encoding.GetEncoding(1252).GetString(result, 0, n);
           else
@@ -564,10 +557,7 @@ namespace CALEXCDOTNETSERVICE4 {
         if (_receivedStr.IndexOf("\r\n") >= 0) {
           pos = _receivedStr.IndexOf("\r\n");
           str = _receivedStr.Substring(0, pos);
-          anzahl = _receivedStr.Length;
-          anzahl = _receivedStr.Length - pos - 2;
-          rest = _receivedStr.Substring(pos + 2, _receivedStr.Length - pos - 2);
-          _receivedStr = rest;
+          _receivedStr = _receivedStr.Substring(pos + 2, _receivedStr.Length - pos - 2);
           rdy = true;
         }
       }
@@ -1467,8 +1457,7 @@ namespace CALEXCDOTNETSERVICE4 {
             // get app token
             string[] ewsScopes = new string[] { "https://outlook.office.com/.default" };
             IConfidentialClientApplication app = ConfidentialClientApplicationBuilder.Create(aktAppID).WithAuthority(AzureCloudInstance.AzurePublic, aktTenanID, true).WithClientSecret(aktClientsecret).Build();
-            AuthenticationResult hresult = null;
-            hresult = await app.AcquireTokenForClient(ewsScopes).ExecuteAsync();
+            AuthenticationResult hresult = await app.AcquireTokenForClient(ewsScopes).ExecuteAsync();
             aktTokenAblauf = hresult.ExpiresOn;
             EService = new ExchangeService();
             EService.Url = new Uri(hurl);
@@ -1572,8 +1561,6 @@ namespace CALEXCDOTNETSERVICE4 {
 
     public void SendAppointment(TcpLib.ConnectionState state, Appointment happ) {
       string text = null;
-      Month m;
-      int i;
       string userconfig;
       ExtendedPropertyDefinition prop;
       ExtendedPropertyDefinition propA;
@@ -1715,9 +1702,7 @@ namespace CALEXCDOTNETSERVICE4 {
             this.writeln(state, "DATA_RP_TYPE:" + "RELYEARLY");
             this.writeln(state, "DATA_RP_DAYOFWEEK:" + ((int)(happ.Recurrence as RelativeYearlyPattern).DayOfTheWeek).ToString());
             this.writeln(state, "DATA_RP_DAYOFWEEKINDEX:" + ((int)(happ.Recurrence as RelativeYearlyPattern).DayOfTheWeekIndex).ToString());
-            m = (happ.Recurrence as RelativeYearlyPattern).Month;
-            i = (int)m;
-            this.writeln(state, "DATA_RP_MONTH:" + i.ToString());
+            this.writeln(state, "DATA_RP_MONTH:" + ((int)(happ.Recurrence as RelativeYearlyPattern).Month).ToString());
           }
           if (happ.Recurrence.GetType() == typeof(YearlyRegenerationPattern)) {
             this.writeln(state, "DATA_RP_TYPE:" + "YEARLYRG");
@@ -1878,12 +1863,11 @@ namespace CALEXCDOTNETSERVICE4 {
     #endregion
 
     public void AddHeaderInfos() {
-      bool rep = true;
       string errormsg;
 
       try {
         if (aktImpersonatedUserId!="") {
-          if (EService.HttpHeaders.ContainsKey("X-AnchorMailbox") == rep) {
+          if (EService.HttpHeaders.ContainsKey("X-AnchorMailbox")) {
             EService.HttpHeaders["X-AnchorMailbox"] = aktImpersonatedUserId;
           } else {
             EService.HttpHeaders.Add("X-AnchorMailbox", aktImpersonatedUserId);
